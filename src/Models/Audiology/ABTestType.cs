@@ -1,0 +1,8 @@
+namespace DORRAVEL.Models.Audiology
+{
+    public enum ABTestType
+    {
+        Word_Recognition,
+        Sentence_Recognition
+    }
+}

@@ -1,0 +1,8 @@
+namespace DORRAVEL.Models.Audiology
+{
+    public enum Ear
+    {
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,10 @@
+namespace DORRAVEL.Models.Audiology
+{
+    public enum Transducer
+    {
+        AirConduction,
+        BoneConduction,
+        Headphones,
+        InsertPhone
+    }
+}
