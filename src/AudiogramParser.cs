@@ -222,7 +222,8 @@ namespace DORRAVEL.InfoPredict.IO
 
             /// <summary>
             /// The groups are percent, level and an optional second level. For "88% at 40/50dB",
-            /// group 1 is 88, group 2 is 40 and group 3 is 50. Only groups 1 and 2 are used.
+            /// group 1 is 88, group 2 is 40 and group 3 is 50. Only groups 1 and 2 are used; the
+            /// percent is stored as a fraction, as Unity stores it.
             /// </summary>
             private static readonly Regex ABRowSeries =
                 new Regex("([0-9]{1,3})% at ([0-9]{1,3})/?([0-9]{1,3})?dB");
@@ -275,7 +276,7 @@ namespace DORRAVEL.InfoPredict.IO
                 var isUnaided = headerSeries.Groups[2].Value == "Unaided";
                 var isLeft = headerSeries.Groups[3].Value == "Left";
                 var level = int.Parse(abTestValues.Groups[2].Value);
-                var percentage = double.Parse(abTestValues.Groups[1].Value);
+                var percentage = double.Parse(abTestValues.Groups[1].Value) / 100d;
 
                 headerdata = new ABHeaderTestData
                 {

@@ -48,7 +48,7 @@ namespace Audiograms.Tests
             Assert.False(record.IsAided);
             var result = Assert.Single(record.Results);
             Assert.Equal(40, result.Level);
-            Assert.Equal(88, result.Percentage);
+            Assert.Equal(0.88, result.Percentage);
 
             Assert.Equal("Jane Doe", dataset.Metadata.SubjectName.Value.FirstName);
             Assert.Null(dataset.Metadata.SubjectName.Value.LastName);
