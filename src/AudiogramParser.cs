@@ -520,7 +520,7 @@ namespace DORRAVEL.InfoPredict.IO
             private const int TIME_COLUMN = 14;
 
 
-            private void ThrowIfInValidHeader(string line)
+            private void ThrowIfInvalidHeader(string line)
             {
                 if (line == null)
                 {
@@ -653,10 +653,10 @@ namespace DORRAVEL.InfoPredict.IO
                 }
 
                 value = enumerator.Current;
-                return ConcateEnumerator(value, enumerator);
+                return ConcatEnumerator(value, enumerator);
             }
 
-            private static IEnumerable<T> ConcateEnumerator<T>(T first, IEnumerator<T> subsequent)
+            private static IEnumerable<T> ConcatEnumerator<T>(T first, IEnumerator<T> subsequent)
             {
                 yield return first;
                 while (subsequent.MoveNext())
@@ -665,19 +665,19 @@ namespace DORRAVEL.InfoPredict.IO
                 }
             }
 
-            private AudiogramFileMetadata GetDataFromHeaderLineTokens(string[] headerTokens)
+            private AudiogramFileMetadata GetMetadataFromDataRowTokens(string[] dataRowTokens)
             {
-                var firstName = headerTokens[SUBJECT_FIRSTNAME_COLUMN];
-                var lastName = headerTokens[SUBJECT_LASTNAME_COLUMN];
+                var firstName = dataRowTokens[SUBJECT_FIRSTNAME_COLUMN];
+                var lastName = dataRowTokens[SUBJECT_LASTNAME_COLUMN];
 
-                var isSuccess = int.TryParse(headerTokens[SUBJECT_ID_COLUMN], out int subjectId);
+                var isSuccess = int.TryParse(dataRowTokens[SUBJECT_ID_COLUMN], out int subjectId);
 
-                var testerName = headerTokens[TESTERNAME_COLUMN];
-                var isTesterIdSuccess = int.TryParse(headerTokens[LICENSE_NUMBER_COLUMN], out int testerLicenseNumber);
+                var testerName = dataRowTokens[TESTERNAME_COLUMN];
+                var isTesterIdSuccess = int.TryParse(dataRowTokens[LICENSE_NUMBER_COLUMN], out int testerLicenseNumber);
 
                 Name name = Name.FromTwoPartName(firstName, lastName);
                 Name tester = Name.FromSingleName(testerName);
-                var date = ParseOtovationDateTime(headerTokens);
+                var date = ParseOtovationDateTime(dataRowTokens);
 
                 return new AudiogramFileMetadata(name, isSuccess ? subjectId : (int?)null, tester, isTesterIdSuccess ? testerLicenseNumber : (int?)null, date);
             }
@@ -694,10 +694,10 @@ namespace DORRAVEL.InfoPredict.IO
 
                 // IsMasked is the parsed boolean in the masking column. An unparsable value counts
                 // as unmasked, and the masking level is read only when the value is true.
-                var isMasked = bool.TryParse(tokens[MASKING_COLUMN], out var ignored);
+                var isMaskingParsed = bool.TryParse(tokens[MASKING_COLUMN], out var isMasked);
                 if (!TryParseEar(tokens[EAR_COLUMN], out var ear)
                     || !TryParseTransducer(tokens[TEST_TYPE_COLUMN], out transducerType)
-                    || (isMasked && ignored && !TryParseMaskedLevel(tokens[MASKING_VALUE_COLUMN], out maskingLevel))
+                    || (isMaskingParsed && isMasked && !TryParseMaskedLevel(tokens[MASKING_VALUE_COLUMN], out maskingLevel))
                     || !TryParseNoResponse(tokens[RESULT_STATUS_COLUMN], out response))
                 {
                     throw new InvalidDataException("Could Not Parse Row for Otovation File");
@@ -707,7 +707,7 @@ namespace DORRAVEL.InfoPredict.IO
                 {
                     Frequency = int.Parse(tokens[FREQ_COLUMN]),
                     Level = int.Parse(tokens[LEVEL_DB_COLUMN]),
-                    IsMasked = ignored,
+                    IsMasked = isMasked,
                     MaskingLevel = maskingLevel,
                     Response = response
                 };
@@ -725,18 +725,18 @@ namespace DORRAVEL.InfoPredict.IO
             /// </summary>
             internal static DateTime ParseOtovationDateTime(string[] dataRow)
             {
-                // fix the days to be two digits
-                var singleDigitDayRegex = new Regex(@"\b(\d)\b");
+                // Single-digit days, months, hours and minutes get a leading zero.
+                var singleDigitRegex = new Regex(@"\b(\d)\b");
                 var dateString = dataRow[DATE_COLUMN];
                 var timeString = dataRow[TIME_COLUMN];
                 var dateRegex = new Regex(@"(\d{2})/(\d{2})/(\d{4})");
                 return DateTime.Parse(
                     dateRegex.Replace(
-                        singleDigitDayRegex.Replace(
+                        singleDigitRegex.Replace(
                             dateString,
                             @"0$1"),
                         @"$3-$2-$1") + "T"
-                    + singleDigitDayRegex.Replace(
+                    + singleDigitRegex.Replace(
                             timeString,
                             @"0$1"));
             }
@@ -749,21 +749,19 @@ namespace DORRAVEL.InfoPredict.IO
 
             internal override FileAudiogramDataset GetCompleteAudiogramDataSet(StreamReader reader)
             {
-                ThrowIfInValidHeader(reader.ReadLine());
+                ThrowIfInvalidHeader(reader.ReadLine());
                 // The first data row also supplies the patient, tester and date metadata, and it
                 // is parsed as a point too.
-                var enumerable = Peek(GetAllLines(reader), out var actualHeader);
-                if (actualHeader == null)
+                var dataLines = Peek(GetAllLines(reader), out var firstDataLine);
+                if (firstDataLine == null)
                 {
                     throw new InvalidDataException("Expected a Row data but got blank");
                 }
 
-                var splitByComma = actualHeader.Split(',');
-                var metadata = GetDataFromHeaderLineTokens(splitByComma);
+                var metadata = GetMetadataFromDataRowTokens(firstDataLine.Split(','));
                 // The remaining lines are buffered before parsing, so the single-use peeked
                 // sequence is enumerated only once.
-                var rowEnumerable = GetAllPoints(enumerable.ToList());
-                var allPoints = rowEnumerable.ToList();
+                var allPoints = GetAllPoints(dataLines.ToList()).ToList();
                 var audiograms = NormalizeAudiogramsData(allPoints);
 
                 return new FileAudiogramDataset(audiograms, Enumerable.Empty<ABTestRecord>().ToList(), metadata);
