@@ -909,11 +909,11 @@ namespace DORRAVEL.InfoPredict.IO
             /// </summary>
             private IEnumerable<TestResult> getSRTResults(XElement points)
             {
-                foreach (var testPoint in points.Descendants("SpeechPoint"))
+                foreach (var testPoint in points.Descendants(XmlTokens.SpeechPointToken))
                 {
                     int.TryParse(testPoint.Element(XmlTokens.GetPointIntensity(1)).Value, out int level);
-                    double.TryParse(testPoint.Element("ScorePct").Value, out double score);
-                    bool.TryParse(testPoint.Element("IsCalculated").Value, out bool isCalculated);
+                    double.TryParse(testPoint.Element(XmlTokens.ScorePercentToken).Value, out double score);
+                    bool.TryParse(testPoint.Element(XmlTokens.IsCalculatedToken).Value, out bool isCalculated);
                     yield return new TestResult
                     {
                         Level = (int)Math.Round((double)level / 10),
@@ -927,10 +927,10 @@ namespace DORRAVEL.InfoPredict.IO
             {
                 // Only the first Patient element is checked, but GetMetadataInfo uses Single on
                 // FirstName, LastName and Number, so duplicates throw there.
-                var creationInfo = doc.Descendants("Patient").FirstOrDefault();
-                if (creationInfo == null || creationInfo.Element(XmlTokens.FirstName) == null
-                                         || creationInfo.Element(XmlTokens.LastName) == null
-                                         || creationInfo.Element(XmlTokens.PatientNumber) == null)
+                var patient = doc.Descendants(XmlTokens.Patient).FirstOrDefault();
+                if (patient == null || patient.Element(XmlTokens.FirstName) == null
+                                    || patient.Element(XmlTokens.LastName) == null
+                                    || patient.Element(XmlTokens.PatientNumber) == null)
                 {
                     throw new InvalidDataException(
                         "XML Document is Missing Data Like First Name/Last Name/PatientNumber");
@@ -984,19 +984,19 @@ namespace DORRAVEL.InfoPredict.IO
 
             private AudiogramFileMetadata GetMetadataInfo(XDocument xDoc)
             {
-                var firstName = xDoc.Descendants("FirstName").Single().Value;
-                var lastName = xDoc.Descendants("LastName").Single().Value;
+                var firstName = xDoc.Descendants(XmlTokens.FirstName).Single().Value;
+                var lastName = xDoc.Descendants(XmlTokens.LastName).Single().Value;
 
-                var isSuccess = int.TryParse(xDoc.Descendants("Number").Single().Value, out int patientId);
+                var isSuccess = int.TryParse(xDoc.Descendants(XmlTokens.PatientNumber).Single().Value, out int patientId);
 
                 var dateconversionSuccess = DateTime.TryParse(
-                    xDoc.Descendants("Action").Last().Elements("CreateDate").FirstOrDefault()?.Value, out DateTime date);
+                    xDoc.Descendants(XmlTokens.ActionToken).Last().Elements(XmlTokens.ActionCreationDate).FirstOrDefault()?.Value, out DateTime date);
 
                 var fileMetaData = new AudiogramFileMetadata(
                     Name.FromTwoPartName(firstName, lastName),
                     isSuccess ? patientId : (int?)null,
-                    xDoc.Descendants("Name").Any()
-                        ? Name.FromSingleName(xDoc.Descendants("Name").First().Value)
+                    xDoc.Descendants(XmlTokens.ClinicianName).Any()
+                        ? Name.FromSingleName(xDoc.Descendants(XmlTokens.ClinicianName).First().Value)
                         : (Name?)null,
                     null,
                     dateconversionSuccess ? date : (DateTime?)null);
@@ -1096,13 +1096,13 @@ namespace DORRAVEL.InfoPredict.IO
                 }
             }
 
-            private bool TryParsePointStatus(XElement point, out AudiogramResponse response)
+            private bool TryParsePointStatus(XElement status, out AudiogramResponse response)
             {
-                if (point.Value == XmlTokens.NoResponse)
+                if (status.Value == XmlTokens.NoResponse)
                 {
                     response = AudiogramResponse.NoResponse;
                 }
-                else if (point.Value == XmlTokens.NoStatus)
+                else if (status.Value == XmlTokens.NoStatus)
                 {
                     response = AudiogramResponse.Response;
                 }
@@ -1127,13 +1127,13 @@ namespace DORRAVEL.InfoPredict.IO
 
                 var allData = new List<Tuple<HeaderData, RowData>>();
 
-                var tonePointsElements = lastAction.Descendants(XmlTokens.AudiogramToken);
+                var toneAudiograms = lastAction.Descendants(XmlTokens.AudiogramToken);
 
-                foreach (var testPoint in tonePointsElements)
+                foreach (var toneAudiogram in toneAudiograms)
                 {
                     // This expects exactly one MeasurementConditions element under each audiogram.
                     var measurementConditions =
-                        testPoint.Descendants(XmlTokens.MeasurementConditionsToken).Single();
+                        toneAudiogram.Descendants(XmlTokens.MeasurementConditionsToken).Single();
 
                     // Only SignalOutput1 sets the ear and transducer; the second output is
                     // required by ThrowIfInvalid but not read.
@@ -1142,7 +1142,7 @@ namespace DORRAVEL.InfoPredict.IO
                         continue;
                     }
 
-                    var pointsElement = testPoint.Descendants(XmlTokens.Points).Single();
+                    var pointsElement = toneAudiogram.Descendants(XmlTokens.Points).Single();
 
                     var audiogramPoints = getAudiogramFromPointsElement(pointsElement);
                     allData.AddRange(
@@ -1155,19 +1155,19 @@ namespace DORRAVEL.InfoPredict.IO
 
                 // Speech audiograms are not checked in ThrowIfInvalid, so missing elements here
                 // throw from Single or from a null Element.
-                foreach (var srttestPoint in lastAction.Descendants(XmlTokens.SpeechSRTToken))
+                foreach (var speechAudiogram in lastAction.Descendants(XmlTokens.SpeechSRTToken))
                 {
                     var measurementConditions =
-                        srttestPoint.Descendants(XmlTokens.MeasurementConditionsToken).Single();
+                        speechAudiogram.Descendants(XmlTokens.MeasurementConditionsToken).Single();
                     if (!TryParseABHeader(measurementConditions, out var testHeader))
                     {
                         continue;
                     }
 
-                    var pointsElement = srttestPoint.Descendants(XmlTokens.Points).Single();
+                    var pointsElement = speechAudiogram.Descendants(XmlTokens.Points).Single();
 
-                    var audiogramPoints = getSRTResults(pointsElement);
-                    allABResults.AddRange(audiogramPoints
+                    var speechResults = getSRTResults(pointsElement);
+                    allABResults.AddRange(speechResults
                         .Select(arg => new Tuple<ABHeaderTestData, TestResult>(testHeader, arg)));
                 }
 
