@@ -28,8 +28,7 @@ namespace DORRAVEL.InfoPredict.IO
             var abTestRecords = await abTestRecordTask;
             var metaData = await metaDataTask;
 
-            var dataset = new AudiogramDataset(audiograms, abTestRecords, metaData);
-            return dataset;
+            return new AudiogramDataset(audiograms, abTestRecords, metaData);
         }
     }
 }

@@ -79,9 +79,9 @@ namespace DORRAVEL.InfoPredict.IO
             // extension throws without touching the file.
             using (AudiogramParser parser = GetParser(fileName))
             {
-                using (FileStream fileStreamReader = File.OpenRead(fileName))
+                using (FileStream fileStream = File.OpenRead(fileName))
                 {
-                    using (StreamReader reader = new StreamReader(fileStreamReader))
+                    using (StreamReader reader = new StreamReader(fileStream))
                     {
                         return parser.GetCompleteAudiogramDataSet(reader);
                     }
@@ -126,39 +126,38 @@ namespace DORRAVEL.InfoPredict.IO
             foreach (var headerToRowDataPair in headerToRowDataDictionary)
             {
                 var audiogramPoints = new List<AudiogramPoint>();
-                var groupByFrquencyDictionary =
+                var groupByFrequencyDictionary =
                     headerToRowDataPair.Value.GroupBy(arg => arg.Frequency).ToDictionary(arg => arg.Key, arg => arg.ToList());
                 // Frequencies keep the order they first appear in the input; they are not sorted.
-                foreach (var frequencyLevelPair in groupByFrquencyDictionary.Keys)
+                foreach (var frequency in groupByFrequencyDictionary.Keys)
                 {
                     // Distinct drops rows that repeat field for field. If two different rows at
                     // one frequency share a masked state, the later one replaces the earlier.
-                    var rows = groupByFrquencyDictionary[frequencyLevelPair].Distinct();
+                    var rows = groupByFrequencyDictionary[frequency].Distinct();
                     MaskedThreshold masked = null;
                     Threshold threshold = null;
                     foreach (var row in rows)
                     {
-                        var unmaskedRow = row;
-                        if (unmaskedRow.IsMasked)
+                        if (row.IsMasked)
                         {
                             // The masking level is read with .Value, so a masked row must carry
                             // one. The Medrx parser supplies 0 when it only sets IsMasked from a
                             // parse.
-                            masked = new MaskedThreshold(unmaskedRow.Level, unmaskedRow.MaskingLevel.Value,
-                                unmaskedRow.Response == AudiogramResponse.NoResponse);
+                            masked = new MaskedThreshold(row.Level, row.MaskingLevel.Value,
+                                row.Response == AudiogramResponse.NoResponse);
                         }
                         else
                         {
                             threshold = new Threshold(
-                                unmaskedRow.Level,
-                                unmaskedRow.Response == AudiogramResponse.NoResponse);
+                                row.Level,
+                                row.Response == AudiogramResponse.NoResponse);
                         }
                     }
 
                     // A point may have only a masked threshold or only an unmasked one; the
                     // missing one is passed as null.
                     audiogramPoints.Add(new AudiogramPoint(
-                        frequencyLevelPair,
+                        frequency,
                         threshold,
                         masked));
                 }
@@ -172,7 +171,7 @@ namespace DORRAVEL.InfoPredict.IO
             return audiograms;
         }
 
-        protected IReadOnlyCollection<ABTestRecord> NormalizeABtestRecords(IEnumerable<Tuple<ABHeaderTestData, TestResult>> allABTestData)
+        protected IReadOnlyCollection<ABTestRecord> NormalizeABTestRecords(IEnumerable<Tuple<ABHeaderTestData, TestResult>> allABTestData)
         {
             var records = new List<ABTestRecord>();
             // Results are grouped by the full header (ear, transducer, aided, test type). Each
@@ -180,20 +179,18 @@ namespace DORRAVEL.InfoPredict.IO
             foreach (var kvp in allABTestData.GroupBy(arg => arg.Item1)
                 .ToDictionary(kList => kList.Key, kList => kList.ToList().Select(arg => arg.Item2)))
             {
-                var r = new List<ABTestResult>();
+                var results = new List<ABTestResult>();
                 foreach (var testData in kvp.Value)
                 {
-                    r.Add(new ABTestResult(testData.Level, testData.Percentage, testData.IsCalculated));
+                    results.Add(new ABTestResult(testData.Level, testData.Percentage, testData.IsCalculated));
                 }
 
-                ABTestRecord record = new ABTestRecord(
+                records.Add(new ABTestRecord(
                     kvp.Key.TestType,
                     kvp.Key.Ear,
                     kvp.Key.TransducerType,
                     kvp.Key.IsAided,
-                    r);
-
-                records.Add(record);
+                    results));
             }
 
             return records;
@@ -327,7 +324,7 @@ namespace DORRAVEL.InfoPredict.IO
             /// </summary>
             private List<RowData> GetRowsData(StreamReader reader)
             {
-                var r = new List<RowData>();
+                var rows = new List<RowData>();
                 var line = reader.ReadLine();
                 do
                 {
@@ -336,7 +333,7 @@ namespace DORRAVEL.InfoPredict.IO
                     {
                         if (validResponses.Contains(result.Response))
                         {
-                            r.Add(result);
+                            rows.Add(result);
                         }
                     }
                     else
@@ -350,7 +347,7 @@ namespace DORRAVEL.InfoPredict.IO
                 }
                 while (line != null && line.Length != 0);
 
-                return r;
+                return rows;
             }
 
             private static bool TryParseDataLine(string line, out RowData result)
@@ -480,7 +477,7 @@ namespace DORRAVEL.InfoPredict.IO
                     {
                         // A numeric data row outside any header block means the file structure is
                         // broken.
-                        if (TryParseDataLine(nextLine, out RowData newrow))
+                        if (TryParseDataLine(nextLine, out RowData _))
                         {
                             throw new InvalidDataException("Row Doesnt Have any Header");
                         }
@@ -496,7 +493,7 @@ namespace DORRAVEL.InfoPredict.IO
                 }
 
                 var audiograms = NormalizeAudiogramsData(allRowDataList);
-                var abRecords = NormalizeABtestRecords(allABTestResults);
+                var abRecords = NormalizeABTestRecords(allABTestResults);
 
                 return new FileAudiogramDataset(audiograms, abRecords, fileMetaData);
             }
@@ -992,7 +989,7 @@ namespace DORRAVEL.InfoPredict.IO
                 var dateconversionSuccess = DateTime.TryParse(
                     xDoc.Descendants(XmlTokens.ActionToken).Last().Elements(XmlTokens.ActionCreationDate).FirstOrDefault()?.Value, out DateTime date);
 
-                var fileMetaData = new AudiogramFileMetadata(
+                return new AudiogramFileMetadata(
                     Name.FromTwoPartName(firstName, lastName),
                     isSuccess ? patientId : (int?)null,
                     xDoc.Descendants(XmlTokens.ClinicianName).Any()
@@ -1000,8 +997,6 @@ namespace DORRAVEL.InfoPredict.IO
                         : (Name?)null,
                     null,
                     dateconversionSuccess ? date : (DateTime?)null);
-
-                return fileMetaData;
             }
 
             private bool TryParseHeader(string outputToken, out HeaderData header)
@@ -1173,7 +1168,7 @@ namespace DORRAVEL.InfoPredict.IO
 
                 var audiograms = NormalizeAudiogramsData(allData);
 
-                var abRecords = NormalizeABtestRecords(allABResults);
+                var abRecords = NormalizeABTestRecords(allABResults);
 
                 return new FileAudiogramDataset(audiograms, abRecords, fileMetaData);
             }
